@@ -9,7 +9,6 @@ using System.IO.IsolatedStorage;
 using System.Threading;
 using System.Windows.Media.Imaging;
 using System.IO;
-using System.Windows.Resources;
 using System.Collections.Generic;
 
 namespace My_MovieDB

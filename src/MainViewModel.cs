@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using System.Windows.Resources;
 using System.Windows.Threading;
 using Microsoft.Phone.Shell;
 using System.Windows.Controls;

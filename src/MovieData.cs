@@ -386,6 +386,20 @@ namespace My_MovieDB
             }
         }
 
+        private string status;
+        private string format;
+        private BitmapImage poster;
+        private string name;
+        private string rating;
+        private string releaseYear;
+        private string runtime;
+        private string certification;
+        private string categories;
+        private string director;
+        private string actors;
+        private string summary;
+        private string notes;
+
         public ObservableCollection<CollectionInfoViewModel> MovieFormats { get; private set; }
         public ObservableCollection<CollectionInfoViewModel> MovieStatuses { get; private set; }
 

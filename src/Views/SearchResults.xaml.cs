@@ -271,7 +271,7 @@ namespace My_MovieDB.Views
             // Remove any results we didn't get to so far
             for(int i=0; i<App.SearchResultsViewModel.SearchResults.Count; ++i)
             {
-                MovieDetails m = App.SearchResultsViewModel.SearchResults[i];
+                My_MovieDB.MovieDetails m = App.SearchResultsViewModel.SearchResults[i];
                 bool found=false;
                 foreach(MovieViewModel UImovie in App.SearchResultsViewModel.SearchResultsUI)
                 {
