@@ -1,0 +1,18 @@
+using Xunit;
+
+namespace Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void EmptyStoreShowsTheMainPageWithTheHintAndItsButtons()
+        {
+            string screen = Phone.Run(Phone.NewStore());
+
+            Assert.StartsWith("[MainPage]", screen);
+            Assert.Contains("Your collection is empty.", screen);
+            Assert.Contains("app bar: (4) add (5) filter", screen);
+            Assert.EndsWith("app closed\n", screen);
+        }
+    }
+}
