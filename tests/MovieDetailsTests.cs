@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using My_MovieDB;
 using Xunit;
 
@@ -50,6 +52,33 @@ namespace Tests
             posterParams.AttributeFilters.Add(new AttributeCompareFilter { AttributeName = "type", AttributeValue = "poster" });
             posterParams.StopAfterFirstResult = true;
             Assert.Equal("http://img.example/p1-original.jpg", XMLParser.GetMovieDataString(movie.XMLData, "images", "url", posterParams));
+        }
+    
+        static MovieDetails Titled(string name)
+        {
+            return new MovieDetails("<movie><name>" + name + "</name></movie>");
+        }
+
+        [Fact]
+        public void InsertIndexSetsLeadingArticlesAsideAndPutsEqualTitlesAfter()
+        {
+            string[] sorted = { "Alien", "Heat", "The Matrix", "Up" };
+            List<MovieDetails> details = new List<MovieDetails>();
+            ObservableCollection<MovieViewModel> rows = new ObservableCollection<MovieViewModel>();
+            foreach (string name in sorted)
+            {
+                details.Add(Titled(name));
+                rows.Add(new MovieViewModel { Name = name });
+            }
+
+            Assert.Equal(1, Titled("The Glass Orchard").GetInsertIndex(details));
+            Assert.Equal(2, Titled("Heat").GetInsertIndex(details));
+            Assert.Equal(3, Titled("A Quiet Orbit").GetInsertIndex(details));
+            Assert.Equal(0, Titled("Abyss").GetInsertIndex(details));
+            Assert.Equal(1, Titled("The Glass Orchard").GetInsertIndex(rows));
+            Assert.Equal(2, Titled("Heat").GetInsertIndex(rows));
+            Assert.Equal(3, Titled("A Quiet Orbit").GetInsertIndex(rows));
+            Assert.Equal(0, Titled("Abyss").GetInsertIndex(rows));
         }
     }
 }

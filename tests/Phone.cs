@@ -14,13 +14,15 @@ namespace Tests
             return Directory.CreateTempSubdirectory("phone-store").FullName;
         }
 
-        internal static string Run(string store, params string[] commands)
+        // proxy, when not null, is where http_proxy sends the app's requests.
+        internal static string Run(string store, string proxy, params string[] commands)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "example.dll") + "\"");
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
             start.Environment["PHONE_STORE"] = store;
+            start.Environment["http_proxy"] = proxy;
             using (Process host = Process.Start(start))
             {
                 foreach (string command in commands)
@@ -34,6 +36,14 @@ namespace Tests
                 Assert.True(host.ExitCode == 0, screens + errors);
                 return screens;
             }
+        }
+
+        // The screen that the host printed after the command.
+        internal static string After(string screens, string command)
+        {
+            string rest = screens.Substring(screens.IndexOf("> " + command + "\n") + command.Length + 3);
+            int next = rest.IndexOf("\n> ");
+            return next == -1 ? rest : rest.Substring(0, next + 1);
         }
     }
 }

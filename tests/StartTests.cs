@@ -7,7 +7,7 @@ namespace Tests
         [Fact]
         public void EmptyStoreShowsTheMainPageWithTheHintAndItsButtons()
         {
-            string screen = Phone.Run(Phone.NewStore());
+            string screen = Phone.Run(Phone.NewStore(), null);
 
             Assert.StartsWith("[MainPage]", screen);
             Assert.Contains("Your collection is empty.", screen);

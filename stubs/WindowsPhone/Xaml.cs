@@ -79,7 +79,7 @@ namespace System.Windows
                 PropertyInfo property = o.GetType().GetProperty(parts[1]);
                 MethodInfo attached = property == null ? TypeOf(child.Name.Namespace + parts[0]).GetMethod("Set" + parts[1]) : null;
                 if (property != null && property.PropertyType == typeof(DataTemplate))
-                    property.SetValue(o, new DataTemplate(child.Elements().Single(), component));
+                    property.SetValue(o, new DataTemplate(child.Elements().Single().Elements().Single(), component));
                 else if (property != null && !property.CanWrite)
                     foreach (XElement item in child.Elements())
                         ((IList)property.GetValue(o)).Add(Create(item, component, names));
