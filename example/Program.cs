@@ -2,6 +2,7 @@
 // delivers the user's taps, keys and shakes. Commands come one a line from standard input (README).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -11,6 +12,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Xml.Linq;
 using Microsoft.Devices.Sensors;
@@ -41,7 +43,7 @@ namespace Example
             if (File.Exists(journal))
             {
                 // The app was left: its state and pages come back as the phone kept them.
-                foreach (KeyValuePair<string, object> pair in Store.Read("state.xml"))
+                foreach (KeyValuePair<string, object> pair in Store.Read(Path.Combine(Store.Folder, "state.xml")))
                     service.State.Add(pair.Key, pair.Value);
                 string[] pages = File.ReadAllLines(journal);
                 File.Delete(journal);
@@ -128,7 +130,7 @@ namespace Example
                         break;
                     case "deactivate":
                         service.Deactivate();
-                        Store.Write("state.xml", service.State);
+                        Store.Write(Path.Combine(Store.Folder, "state.xml"), service.State);
                         File.WriteAllLines(journal, app.RootFrame.Journal);
                         Console.WriteLine("app deactivated");
                         return 0;
@@ -247,8 +249,8 @@ namespace Example
                 screen.AppendLine(Number(entries, ((TextBlock)e).Text, e) + (double.IsInfinity(e.MaxHeight) ? "" : " …"));
             else if (e is TextBox)
                 screen.AppendLine(Number(entries, e.Name + ": [" + ((TextBox)e).Text + "]", e));
-            else if (e is Image && Bytes((Image)e) != null)
-                screen.AppendLine(Number(entries, Describe((Image)e), e));
+            else if (e is Image && ((Image)e).Source != null)
+                screen.AppendLine(Number(entries, Picture((Image)e), e));
             else if (e is ProgressBar)
                 screen.AppendLine("progress bar");
             else if (e is ItemsControl)
@@ -277,6 +279,18 @@ namespace Example
             if (bytes != null)
                 return "image " + bytes.Length + " bytes #" + Convert.ToHexString(SHA256.HashData(bytes)).Substring(0, 8).ToLower();
             return null;
+        }
+
+        // An image outside a list: its bytes, or the path that it is shown from; its width and turn.
+        static string Picture(Image image)
+        {
+            string text = Describe(image) ?? "image " + ((BitmapImage)image.Source).UriSource;
+            if (!double.IsNaN(image.Width))
+                text += ", width " + image.Width.ToString(CultureInfo.InvariantCulture);
+            object rotation = image.RenderTransform == null ? null : image.RenderTransform.GetValue(CompositeTransform.RotationProperty);
+            if (rotation != null && (double)rotation != 0)
+                text += ", rotated " + rotation;
+            return text;
         }
 
         static byte[] Bytes(Image image)

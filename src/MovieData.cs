@@ -386,6 +386,19 @@ namespace My_MovieDB
             }
         }
 
+        public string IMDB
+        {
+            get { return imdb; }
+            set
+            {
+                if (value != imdb)
+                {
+                    imdb = value;
+                    NotifyPropertyChanged("IMDB");
+                }
+            }
+        }
+
         private string status;
         private string format;
         private BitmapImage poster;
@@ -399,6 +412,7 @@ namespace My_MovieDB
         private string actors;
         private string summary;
         private string notes;
+        private string imdb;
 
         public ObservableCollection<CollectionInfoViewModel> MovieFormats { get; private set; }
         public ObservableCollection<CollectionInfoViewModel> MovieStatuses { get; private set; }
@@ -422,6 +436,7 @@ namespace My_MovieDB
             this.Actors = details.Actors;
             this.Summary = details.Summary;
             this.Notes = details.Notes;
+            this.IMDB = details.IMDB_ID;
             // Must be set before the loops below, which read Format and Status from this field.
             this.CurrentMovieDetails = details;
 

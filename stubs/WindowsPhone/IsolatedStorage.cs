@@ -21,7 +21,7 @@ namespace System.IO.IsolatedStorage
 
         public static IsolatedStorageSettings ApplicationSettings
         {
-            get { return applicationSettings ?? (applicationSettings = new IsolatedStorageSettings(Store.Read("settings.xml"))); }
+            get { return applicationSettings ?? (applicationSettings = new IsolatedStorageSettings(Store.Read(Path.Combine(Store.Folder, "settings.xml")))); }
         }
 
         public object this[string key]
@@ -47,11 +47,11 @@ namespace System.IO.IsolatedStorage
 
         public void Save()
         {
-            Store.Write("settings.xml", values);
+            Store.Write(Path.Combine(Store.Folder, "settings.xml"), values);
         }
     }
 
-    // Files of named values in the store folder; each file lists the types of its values first, so
+    // Files of named values, in the store folder; each file lists the types of its values first, so
     // that they read back as they were written.
     internal static class Store
     {
@@ -60,12 +60,11 @@ namespace System.IO.IsolatedStorage
             get { return Environment.GetEnvironmentVariable("PHONE_STORE") ?? "store"; }
         }
 
-        internal static void Write(string file, IDictionary<string, object> values)
+        internal static void Write(string path, IDictionary<string, object> values)
         {
             Dictionary<string, object> copy = new Dictionary<string, object>(values);
             Type[] types = copy.Values.Where(v => v != null).Select(v => v.GetType()).Distinct().ToArray();
-            Directory.CreateDirectory(Folder);
-            string path = Path.Combine(Folder, file);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             using (XmlWriter writer = XmlWriter.Create(path + ".new"))
             {
                 writer.WriteStartElement("store");
@@ -77,9 +76,8 @@ namespace System.IO.IsolatedStorage
             File.Move(path + ".new", path, true);
         }
 
-        internal static Dictionary<string, object> Read(string file)
+        internal static Dictionary<string, object> Read(string path)
         {
-            string path = Path.Combine(Folder, file);
             if (!File.Exists(path))
                 return new Dictionary<string, object>();
             using (XmlReader reader = XmlReader.Create(path))

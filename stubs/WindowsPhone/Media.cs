@@ -72,7 +72,6 @@ namespace System.Windows.Media.Imaging
 
     public class BitmapImage : BitmapSource
     {
-        readonly Uri uriSource;
         BitmapCreateOptions createOptions = BitmapCreateOptions.DelayCreation;
 
         public BitmapImage()
@@ -81,8 +80,10 @@ namespace System.Windows.Media.Imaging
 
         public BitmapImage(Uri uriSource)
         {
-            this.uriSource = uriSource;
+            UriSource = uriSource;
         }
+
+        public Uri UriSource { get; private set; }
 
         public event EventHandler<RoutedEventArgs> ImageOpened;
 
@@ -94,14 +95,14 @@ namespace System.Windows.Media.Imaging
             set
             {
                 createOptions = value;
-                if (value == BitmapCreateOptions.None && uriSource != null)
+                if (value == BitmapCreateOptions.None && UriSource != null)
                     Dispatcher.BeginInvoke(Open);
             }
         }
 
         void Open()
         {
-            using (Stream stream = Application.GetResource(uriSource))
+            using (Stream stream = Application.GetResource(UriSource))
             {
                 SetSource(stream);
             }
