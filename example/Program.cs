@@ -90,7 +90,7 @@ namespace Example
                         FrameworkElement row = ((ItemsControl)Page.FindName(words[1])).Containers[int.Parse(words[2])];
                         UI.Invoke(() =>
                         {
-                            openMenu = new[] { row }.Concat(row.Descendants()).Select(ContextMenuService.GetContextMenu).First(m => m != null);
+                            openMenu = row.Tree().Select(ContextMenuService.GetContextMenu).First(m => m != null);
                             openMenu.IsOpen = true;
                         });
                         break;
@@ -180,13 +180,13 @@ namespace Example
         // of the list, counted across its rows, is tapped.
         static void TapItem(ItemsControl list, int n)
         {
-            ToggleButton toggle = list.Containers[n].Descendants().OfType<ToggleButton>().FirstOrDefault();
+            ToggleButton toggle = list.Containers[n].Tree().OfType<ToggleButton>().FirstOrDefault();
             if (toggle != null)
                 toggle.Tap();
             else if (list is ListBox)
                 ((ListBox)list).SelectedIndex = n;
             else
-                list.Descendants().OfType<Image>().ElementAt(n).Tap();
+                list.Tree().OfType<Image>().ElementAt(n).Tap();
         }
 
         // The screen, rendered on the UI thread, or here while the UI thread waits in a message box.
@@ -258,7 +258,7 @@ namespace Example
                 List<FrameworkElement> rows = ((ItemsControl)e).Containers;
                 screen.AppendLine("list " + e.Name + ":");
                 for (int n = 0; n < rows.Count; n++)
-                    screen.AppendLine("  " + n + ": " + string.Join(" | ", new[] { rows[n] }.Concat(rows[n].Descendants()).Where(Shown).Select(Describe).Where(s => s != null)));
+                    screen.AppendLine("  " + n + ": " + string.Join(" | ", rows[n].Tree().Where(Shown).Select(Describe).Where(s => s != null)));
             }
             else
             {

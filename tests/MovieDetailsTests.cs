@@ -7,7 +7,7 @@ namespace Tests
 {
     public class MovieDetailsTests
     {
-        const string GetInfoEntry = @"<movie>
+        internal const string GetInfoEntry = @"<movie>
   <name>Night Harbor</name>
   <id>101</id>
   <imdb_id>tt0000101</imdb_id>

@@ -175,7 +175,7 @@ namespace System.Windows.Controls
             FrameworkElement root = this;
             while (root.Parent != null)
                 root = root.Parent;
-            foreach (RadioButton other in root.Descendants().OfType<RadioButton>())
+            foreach (RadioButton other in root.Tree().OfType<RadioButton>())
             {
                 if (other != this && other.GroupName == GroupName)
                     other.IsChecked = false;

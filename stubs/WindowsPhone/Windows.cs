@@ -179,9 +179,10 @@ namespace System.Windows
             get { return Enumerable.Empty<FrameworkElement>(); }
         }
 
-        internal IEnumerable<FrameworkElement> Descendants()
+        // The element and all the elements inside it, in document order.
+        internal IEnumerable<FrameworkElement> Tree()
         {
-            return Elements.SelectMany(e => new[] { e }.Concat(e.Descendants()));
+            return new[] { this }.Concat(Elements.SelectMany(e => e.Tree()));
         }
 
         internal void DataContextChanged()
@@ -353,6 +354,8 @@ namespace System.Windows
 
         internal static void Answer(MessageBoxResult result)
         {
+            if (Open == null)
+                return;
             answer = result;
             Open = null;
             answered.Release();
