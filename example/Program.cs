@@ -87,7 +87,7 @@ namespace Example
                         UI.Invoke(() => ((TextBox)Page.FindName(rest)).RaiseKeyDown(Key.Enter));
                         break;
                     case "hold":
-                        FrameworkElement row = ((ItemsControl)Page.FindName(words[1])).Containers[int.Parse(words[2])];
+                        FrameworkElement row = ((ItemsControl)Find(words[1])).Containers[int.Parse(words[2])];
                         UI.Invoke(() =>
                         {
                             openMenu = row.Tree().Select(ContextMenuService.GetContextMenu).First(m => m != null);
@@ -152,41 +152,64 @@ namespace Example
             return 0;
         }
 
-        // "tap X N" is item N of list X; "tap X" an element's name, a shown text or its number.
+        // "tap X N" is item N of list X; "tap X" an element's name, a shown text or its number. The
+        // tap reaches only what is on the screen when it lands.
         static void Tap(string x)
         {
             string[] parts = x.Split(' ');
             int n = 0;
-            ItemsControl list = parts.Length == 2 && int.TryParse(parts[1], out n) ? Page.FindName(parts[0]) as ItemsControl : null;
-            if (list != null)
+            ItemsControl list = parts.Length == 2 && int.TryParse(parts[1], out n) ? Find(parts[0]) as ItemsControl : null;
+            object target = list ?? Find(x);
+            UI.Invoke(() =>
             {
-                UI.Invoke(() => TapItem(list, n));
-                return;
-            }
-
-            object target = int.TryParse(x, out n) && n >= 1 && n <= numbered.Count ? numbered[n - 1].Value : Page.FindName(x);
-            target = target ?? numbered.Where(e => e.Key == x).Select(e => e.Value).FirstOrDefault();
-            if (target == null)
-                Console.WriteLine("nothing to tap: " + x);
-            else if (target is ApplicationBarMenuItem)
-                UI.Invoke(((ApplicationBarMenuItem)target).Tap);
-            else
-                UI.Invoke(((FrameworkElement)target).Tap);
+                if (target == null || !OnScreen(target))
+                    Console.WriteLine("nothing to tap: " + x);
+                else if (list != null)
+                    TapItem(list, n);
+                else if (target is ApplicationBarMenuItem)
+                    ((ApplicationBarMenuItem)target).Tap();
+                else
+                    ((FrameworkElement)target).Tap();
+            });
             if (target is MenuItem)
                 openMenu = null;
         }
 
-        // A check or radio button in the item toggles; else a list box selects the item; else image N
-        // of the list, counted across its rows, is tapped.
+        static bool OnScreen(object target)
+        {
+            if (target is ApplicationBarMenuItem)
+                return Page.ApplicationBar.IsVisible && (Page.ApplicationBar.Buttons.Contains(target) || Page.ApplicationBar.MenuItems.Contains(target));
+            if (target is MenuItem)
+                return openMenu != null && openMenu.Items.Contains(target);
+            for (FrameworkElement e = (FrameworkElement)target; e != null; e = e.Parent)
+            {
+                if (!Shown(e))
+                    return false;
+            }
+            return true;
+        }
+
+        static object Find(string x)
+        {
+            int n;
+            object target = int.TryParse(x, out n) && n >= 1 && n <= numbered.Count ? numbered[n - 1].Value : Page.FindName(x);
+            return target ?? numbered.Where(e => e.Key == x).Select(e => e.Value).FirstOrDefault();
+        }
+
+        // In a list box a check or radio button in the item toggles, or else the item is selected;
+        // in another list image N, counted across its rows, is tapped.
         static void TapItem(ItemsControl list, int n)
         {
+            if (!(list is ListBox))
+            {
+                list.Tree().OfType<Image>().ElementAt(n).Tap();
+                return;
+            }
             ToggleButton toggle = list.Containers[n].Tree().OfType<ToggleButton>().FirstOrDefault();
             if (toggle != null)
                 toggle.Tap();
-            else if (list is ListBox)
-                ((ListBox)list).SelectedIndex = n;
             else
-                list.Tree().OfType<Image>().ElementAt(n).Tap();
+                ((ListBox)list).SelectedIndex = n;
         }
 
         // The screen, rendered on the UI thread, or here while the UI thread waits in a message box.
@@ -256,7 +279,7 @@ namespace Example
             else if (e is ItemsControl)
             {
                 List<FrameworkElement> rows = ((ItemsControl)e).Containers;
-                screen.AppendLine("list " + e.Name + ":");
+                screen.AppendLine(Number(entries, "list" + (e.Name == null ? "" : " " + e.Name), e) + ":");
                 for (int n = 0; n < rows.Count; n++)
                     screen.AppendLine("  " + n + ": " + string.Join(" | ", rows[n].Tree().Where(Shown).Select(Describe).Where(s => s != null)));
             }

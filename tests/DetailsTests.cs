@@ -37,7 +37,7 @@ namespace Tests
             Assert.DoesNotContain("list StatusListBox", opened);
             Assert.Contains("A harbor pilot guides one last ship through the fog. …\n", opened);
             string expanded = Phone.After(screens, "tap Summary");
-            Assert.Contains("arrow.png, width 20, rotated 90\nlist StatusListBox:\n  0: (o) Owned\n  1: ( ) Wished\n", expanded);
+            Assert.Matches(@"arrow.png, width 20, rotated 90\n\(\d+\) list StatusListBox:\n  0: \(o\) Owned\n  1: \( \) Wished\n", expanded);
             Assert.Contains("A harbor pilot guides one last ship through the fog.\n", expanded);
 
             Assert.Contains("MovieDetailsEdit: [Enter Lendee Name]", Phone.After(screens, "tap lend"));

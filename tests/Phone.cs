@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography;
 using Xunit;
 
 namespace Tests
@@ -36,6 +37,12 @@ namespace Tests
                 Assert.True(host.ExitCode == 0, screens + errors);
                 return screens;
             }
+        }
+
+        // An image as the host shows it.
+        internal static string Image(byte[] bytes)
+        {
+            return "image " + bytes.Length + " bytes #" + Convert.ToHexString(SHA256.HashData(bytes)).Substring(0, 8).ToLower();
         }
 
         // The screen that the host printed after the command.

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using My_MovieDB;
 using Xunit;
 
@@ -36,8 +35,7 @@ namespace Tests
                 typeof(App).Assembly.GetManifestResourceStream("Resources/Images/NoImage.png").CopyTo(stream);
                 noImage = stream.ToArray();
             }
-            string hash = Convert.ToHexString(SHA256.HashData(noImage)).Substring(0, 8).ToLower();
-            Assert.Contains("0: image " + noImage.Length + " bytes #" + hash + " | Copper Sky", Phone.After(screens, "wait Copper Sky"));
+            Assert.Contains("0: " + Phone.Image(noImage) + " | Copper Sky", Phone.After(screens, "wait Copper Sky"));
 
             Assert.Contains("No results found for search \"zebra\".", Phone.After(screens, "wait No results"));
         }

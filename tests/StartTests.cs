@@ -11,7 +11,7 @@ namespace Tests
 
             Assert.StartsWith("[MainPage]", screen);
             Assert.Contains("Your collection is empty.", screen);
-            Assert.Contains("app bar: (4) add (5) filter", screen);
+            Assert.Contains("app bar: (5) add (6) filter", screen);
             Assert.EndsWith("app closed\n", screen);
         }
     }
