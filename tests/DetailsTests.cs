@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using System.IO.IsolatedStorage;
 using My_MovieDB;
 using Xunit;
 
@@ -18,11 +15,7 @@ namespace Tests
         [Fact]
         public void SavedMovieDetailsEditStatusFormatNotesAndLending()
         {
-            string store = Phone.NewStore();
-            Store.Write(Path.Combine(store, "settings.xml"), new Dictionary<string, object>
-            {
-                { "Movies", new List<MovieDetails> { NightHarbor() } }, { "SaveVersion", "1.2" }
-            });
+            string store = Phone.StoreWith(NightHarbor());
 
             string screens = Phone.Run(store, null,
                 "tap MyMovieListBox 0", "tap StatusPanel", "tap Summary",

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Security.Cryptography;
+using My_MovieDB;
 using Xunit;
 
 namespace Tests
@@ -16,6 +20,19 @@ namespace Tests
         }
 
         // proxy, when not null, is where http_proxy sends the app's requests.
+        // A store that holds the movies, in their order, as the app saves its collection.
+        internal static string StoreWith(params MovieDetails[] movies)
+        {
+            string store = NewStore();
+            foreach (MovieDetails movie in movies)
+                movie.Poster = movie.Poster ?? new byte[] { 1 };
+            Store.Write(Path.Combine(store, "settings.xml"), new Dictionary<string, object>
+            {
+                { "Movies", movies.ToList() }, { "SaveVersion", "1.2" }
+            });
+            return store;
+        }
+
         internal static string Run(string store, string proxy, params string[] commands)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "example.dll") + "\"");

@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-using System.IO.IsolatedStorage;
 using System.Text;
 using My_MovieDB;
 using Xunit;
@@ -45,13 +42,7 @@ namespace Tests
         [Fact]
         public void PosterGridWithoutTheServerShowsTheConnectionMessage()
         {
-            string store = Phone.NewStore();
-            MovieDetails movie = new MovieDetails(MovieDetailsTests.GetInfoEntry);
-            movie.Poster = new byte[] { 1 };
-            Store.Write(Path.Combine(store, "settings.xml"), new Dictionary<string, object>
-            {
-                { "Movies", new List<MovieDetails> { movie } }, { "SaveVersion", "1.2" }
-            });
+            string store = Phone.StoreWith(new MovieDetails(MovieDetailsTests.GetInfoEntry));
 
             string screens = Phone.Run(store, "http://127.0.0.1:1", "tap MyMovieListBox 0", "tap Poster", "wait Could not contact TMDb server");
 

@@ -56,15 +56,10 @@ namespace Tests
         [Fact]
         public void TrialStopsTheThirtyFirstSaveAndOffersTheMarketplace()
         {
-            string store = Phone.NewStore();
-            List<MovieDetails> movies = new List<MovieDetails>();
+            MovieDetails[] movies = new MovieDetails[30];
             for (int i = 0; i < 30; i++)
-            {
-                MovieDetails movie = new MovieDetails("<movie><id>" + (900 + i) + "</id><name>Saved " + (10 + i) + "</name></movie>");
-                movie.Poster = new byte[] { 1 };
-                movies.Add(movie);
-            }
-            Store.Write(Path.Combine(store, "settings.xml"), new Dictionary<string, object> { { "Movies", movies }, { "SaveVersion", "1.2" } });
+                movies[i] = new MovieDetails("<movie><id>" + (900 + i) + "</id><name>Saved " + (10 + i) + "</name></movie>");
+            string store = Phone.StoreWith(movies);
 
             string screens = Phone.Run(store, tmdb.Proxy, Then("tap save", "answer cancel", "tap save", "answer ok", "back", "back"));
 
