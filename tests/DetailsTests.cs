@@ -5,7 +5,7 @@ namespace Tests
 {
     public class DetailsTests
     {
-        static MovieDetails NightHarbor()
+        internal static MovieDetails NightHarbor()
         {
             MovieDetails movie = new MovieDetails(MovieDetailsTests.GetInfoEntry);
             movie.Poster = new byte[] { 1, 2, 3 };

@@ -18,7 +18,7 @@ namespace Tests
         }
 
         // The collection in the app's order.
-        static MovieDetails[] Collection()
+        internal static MovieDetails[] Collection()
         {
             return new[]
             {

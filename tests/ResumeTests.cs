@@ -1,0 +1,35 @@
+using Xunit;
+
+namespace Tests
+{
+    public class ResumeTests
+    {
+        static string FirstScreen(string screens)
+        {
+            return screens.Substring(0, screens.IndexOf("> "));
+        }
+
+        [Fact]
+        public void MainPageComesBackWithItsFilter()
+        {
+            string store = Phone.StoreWith(MainPageTests.Collection());
+            Assert.EndsWith("app deactivated\n", Phone.Run(store, null, "tap filter", "type MovieSearchEdit harbor", "deactivate"));
+
+            string screens = Phone.Run(store, null, "tap clear");
+            Assert.Matches(@"^\[MainPage\]\n(.*\n)*  0: .* Harbor Lights .*\n  1: .* Night Harbor .*\napp bar: \(\d+\) add \(\d+\) clear", FirstScreen(screens));
+            Assert.Contains("Paper Moons", Phone.After(screens, "tap clear"));
+        }
+
+        [Fact]
+        public void DetailsPageComesBackWithItsSectionExpanded()
+        {
+            string store = Phone.StoreWith(DetailsTests.NightHarbor());
+            Assert.EndsWith("app deactivated\n", Phone.Run(store, null, "tap MyMovieListBox 0", "tap StatusPanel", "deactivate"));
+
+            string screens = Phone.Run(store, null, "back");
+            Assert.StartsWith("[MovieDetails]\n(1) MY MOVIE DATABASE\n(2) Night Harbor\n", screens);
+            Assert.Matches(@"rotated 90\n\(\d+\) list StatusListBox:\n  0: \(o\) Owned\n", FirstScreen(screens));
+            Assert.StartsWith("[MainPage]", Phone.After(screens, "back"));
+        }
+    }
+}
