@@ -25,6 +25,7 @@ namespace System.Windows
         Collapsed
     }
 
+    // Only the left side is read; nothing is laid out.
     public struct Thickness
     {
         public Thickness(double uniformLength)
@@ -33,17 +34,12 @@ namespace System.Windows
         }
 
         public Thickness(double left, double top, double right, double bottom)
+            : this()
         {
             Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
         }
 
         public double Left { get; set; }
-        public double Top { get; set; }
-        public double Right { get; set; }
-        public double Bottom { get; set; }
     }
 
     public struct FontStyle
@@ -331,7 +327,6 @@ namespace System.Windows
 
     public enum MessageBoxResult
     {
-        None,
         OK,
         Cancel
     }
