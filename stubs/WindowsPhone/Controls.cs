@@ -247,8 +247,11 @@ namespace System.Windows.Controls
             Containers.Insert(index, container);
         }
 
+        // A removed row leaves the tree and lets go of its item, so its bindings stop following it.
         void RemoveAt(int index)
         {
+            Containers[index].Parent = null;
+            Containers[index].DataContext = null;
             items.RemoveAt(index);
             Containers.RemoveAt(index);
         }
