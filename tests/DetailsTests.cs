@@ -57,6 +57,9 @@ namespace Tests
             Assert.Contains("Notes: [Click To Enter Notes.]", reopened.Substring(reopened.LastIndexOf("> enter Notes")));
             Assert.StartsWith("browser opened: http://www.imdb.com/title/tt0000101/\n", Phone.After(reopened, "tap IMDB"));
             Assert.Contains("| Night Harbor | Wished - N/A | (2004) - Drama, Thriller\n", reopened.Substring(reopened.LastIndexOf("> back")));
+
+            // The phone wrote the edits when the app closed: it starts again with them.
+            Assert.Contains("| Night Harbor | Wished - N/A | (2004) - Drama, Thriller\n", Phone.Run(store, null));
         }
 
         [Fact]

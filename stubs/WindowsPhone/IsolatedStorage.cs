@@ -49,6 +49,13 @@ namespace System.IO.IsolatedStorage
         {
             Store.Write(Path.Combine(Store.Folder, "settings.xml"), values);
         }
+
+        // As the phone does when the app ends: the settings that the app opened are written.
+        internal static void SaveOpened()
+        {
+            if (applicationSettings != null)
+                applicationSettings.Save();
+        }
     }
 
     // Files of named values, in the store folder; each file lists the types of its values first, so

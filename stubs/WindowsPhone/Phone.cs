@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -367,15 +368,21 @@ namespace Microsoft.Phone.Shell
         }
 
         // Deactivated and Closing run off the UI thread, which goes on running what the app's
-        // handlers wait for, such as a save's completion.
+        // handlers wait for, such as a save's completion. Then the app ends, and its settings are
+        // written.
         internal void Deactivate()
         {
             Deactivated(this, new DeactivatedEventArgs());
+            IsolatedStorageSettings.SaveOpened();
         }
 
         internal void Close()
         {
-            Closed = Task.Run(() => Closing(this, new ClosingEventArgs()));
+            Closed = Task.Run(() =>
+            {
+                Closing(this, new ClosingEventArgs());
+                IsolatedStorageSettings.SaveOpened();
+            });
         }
     }
 }
