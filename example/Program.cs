@@ -76,22 +76,33 @@ namespace Example
                         Tap(rest);
                         break;
                     case "type":
-                        TextBox box = (TextBox)Page.FindName(words[1]);
                         UI.Invoke(() =>
                         {
-                            box.Focus();
-                            box.Text = rest.Substring(words[1].Length).TrimStart();
+                            TextBox box = Page.FindName(words[1]) as TextBox;
+                            if (Reaches("type", words[1], box))
+                            {
+                                box.Focus();
+                                box.Text = rest.Substring(words[1].Length).TrimStart();
+                            }
                         });
                         break;
                     case "enter":
-                        UI.Invoke(() => ((TextBox)Page.FindName(rest)).RaiseKeyDown(Key.Enter));
-                        break;
-                    case "hold":
-                        FrameworkElement row = ((ItemsControl)Find(words[1])).Containers[int.Parse(words[2])];
                         UI.Invoke(() =>
                         {
-                            openMenu = row.Tree().Select(ContextMenuService.GetContextMenu).First(m => m != null);
-                            openMenu.IsOpen = true;
+                            TextBox box = Page.FindName(rest) as TextBox;
+                            if (Reaches("enter", rest, box))
+                                box.RaiseKeyDown(Key.Enter);
+                        });
+                        break;
+                    case "hold":
+                        UI.Invoke(() =>
+                        {
+                            FrameworkElement row = Item(rest);
+                            if (Reaches("hold", rest, row))
+                            {
+                                openMenu = row.Tree().Select(ContextMenuService.GetContextMenu).First(m => m != null);
+                                openMenu.IsOpen = true;
+                            }
                         });
                         break;
                     case "back":
@@ -156,23 +167,30 @@ namespace Example
         // tap reaches only what is on the screen when it lands.
         static void Tap(string x)
         {
-            string[] parts = x.Split(' ');
-            int n = 0;
-            ItemsControl list = parts.Length == 2 && int.TryParse(parts[1], out n) ? Find(parts[0]) as ItemsControl : null;
-            object target = list ?? Find(x);
             UI.Invoke(() =>
             {
-                if (target == null || !OnScreen(target))
-                    Console.WriteLine("nothing to tap: " + x);
-                else if (list != null)
-                    TapItem(list, n);
+                FrameworkElement item = Item(x);
+                object target = item ?? Find(x);
+                if (!Reaches("tap", x, target))
+                    return;
+                if (item != null)
+                    TapItem(item);
                 else if (target is ApplicationBarMenuItem)
                     ((ApplicationBarMenuItem)target).Tap();
                 else
                     ((FrameworkElement)target).Tap();
+                if (target is MenuItem)
+                    openMenu = null;
             });
-            if (target is MenuItem)
-                openMenu = null;
+        }
+
+        // Whether the target is on the screen; where it is not, the command has nothing to reach.
+        static bool Reaches(string command, string x, object target)
+        {
+            if (target != null && OnScreen(target))
+                return true;
+            Console.WriteLine("nothing to " + command + ": " + x);
+            return false;
         }
 
         static bool OnScreen(object target)
@@ -196,20 +214,29 @@ namespace Example
             return target ?? numbered.Where(e => e.Key == x).Select(e => e.Value).FirstOrDefault();
         }
 
-        // In a list box a check or radio button in the item toggles, or else the item is selected;
-        // in another list image N, counted across its rows, is tapped.
-        static void TapItem(ItemsControl list, int n)
+        // Item N of list X, as "X N" names it: row N of a list box, or in another list image N,
+        // counted across its rows; null where there is none.
+        static FrameworkElement Item(string x)
         {
-            if (!(list is ListBox))
-            {
-                list.Tree().OfType<Image>().ElementAt(n).Tap();
-                return;
-            }
-            ToggleButton toggle = list.Containers[n].Tree().OfType<ToggleButton>().FirstOrDefault();
-            if (toggle != null)
-                toggle.Tap();
+            string[] parts = x.Split(' ');
+            int n = 0;
+            ItemsControl list = parts.Length == 2 && int.TryParse(parts[1], out n) ? Find(parts[0]) as ItemsControl : null;
+            if (list == null)
+                return null;
+            IEnumerable<FrameworkElement> items = list is ListBox ? list.Containers : list.Tree().OfType<Image>();
+            return items.ElementAtOrDefault(n);
+        }
+
+        // In a list box a check or radio button in the row toggles, or else the row is selected; in
+        // another list the image is tapped.
+        static void TapItem(FrameworkElement item)
+        {
+            ListBox list = item.Parent as ListBox;
+            FrameworkElement toggle = item.Tree().OfType<ToggleButton>().FirstOrDefault();
+            if (list != null && toggle == null)
+                list.SelectedIndex = list.Containers.IndexOf(item);
             else
-                ((ListBox)list).SelectedIndex = n;
+                (toggle ?? item).Tap();
         }
 
         // The screen, rendered on the UI thread, or here while the UI thread waits in a message box.
