@@ -98,9 +98,10 @@ namespace Example
                         UI.Invoke(() =>
                         {
                             FrameworkElement row = Item(rest);
-                            if (Reaches("hold", rest, row))
+                            ContextMenu menu = row == null ? null : row.Tree().Select(ContextMenuService.GetContextMenu).FirstOrDefault(m => m != null);
+                            if (Reaches("hold", rest, menu == null ? null : row))
                             {
-                                openMenu = row.Tree().Select(ContextMenuService.GetContextMenu).First(m => m != null);
+                                openMenu = menu;
                                 openMenu.IsOpen = true;
                             }
                         });
