@@ -24,6 +24,8 @@ namespace My_MovieDB
 
         private static bool SaveInProgress = false;
         private static bool SavePending = false;
+        // Set by the worker once a save has been written, so a wait for it needs no UI thread.
+        private static ManualResetEvent SaveWritten = new ManualResetEvent(true);
 
         public static string CurrentSaveVersion = "0.0";
         public static string TMDBAPIKey = "YOUR_TMDB_API_KEY";
@@ -207,20 +209,14 @@ namespace My_MovieDB
 
             // Blocks deactivation until any background save has finished, so the settings file is
             // not left half written when the app is suspended.
-            while (SaveThread.IsBusy)
-            {
-                Thread.Sleep(100);
-            }
+            SaveWritten.WaitOne();
         }
 
         private void Application_Closing(object sender, ClosingEventArgs e)
         {
             // Same wait as on deactivation, so closing does not end the process in the middle of a
             // save.
-            while (SaveThread.IsBusy)
-            {
-                Thread.Sleep(100);
-            }
+            SaveWritten.WaitOne();
         }
 
         private void RootFrame_NavigationFailed(object sender, System.Windows.Navigation.NavigationFailedEventArgs e)
@@ -341,6 +337,7 @@ namespace My_MovieDB
             
             // RunWorkerAsync throws if the worker is already busy; SaveInProgress is what keeps a
             // second start from happening here.
+            SaveWritten.Reset();
             SaveThread.RunWorkerAsync();
             SaveInProgress = true;
         }
@@ -349,7 +346,15 @@ namespace My_MovieDB
         {
             using (AutoResetEvent waitEvent = new AutoResetEvent(false))
             {
-                IsolatedStore.Save();
+                try
+                {
+                    IsolatedStore.Save();
+                }
+                finally
+                {
+                    // Set even when the save fails, so a wait for it ends.
+                    SaveWritten.Set();
+                }
             }
         }
 
@@ -362,6 +367,7 @@ namespace My_MovieDB
             if (SavePending)
             {
                 SavePending = false;
+                SaveWritten.Reset();
                 SaveThread.RunWorkerAsync();
             }
             else

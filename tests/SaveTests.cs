@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Threading;
 using System.Windows;
+using Microsoft.Phone.Shell;
 using My_MovieDB;
 using Xunit;
 
@@ -95,6 +96,17 @@ namespace Tests
                 App.Save();
             });
             WaitForSaved(settings, "third");
+
+            // On the phone the app closes on the UI thread: closing waits for a running save
+            // without it.
+            bool closed = false;
+            Deployment.Current.Dispatcher.Invoke(() =>
+            {
+                App.Save();
+                PhoneApplicationService.Current.Close();
+                closed = PhoneApplicationService.Current.Closed.Wait(TimeSpan.FromSeconds(10));
+            });
+            Assert.True(closed);
         }
 
         static void WaitForSaved(string settings, string probe)
