@@ -135,11 +135,11 @@ namespace My_MovieDB
             if (NewMovie)
             {
                 // The index is taken from MyMovies, which is the filtered list. MovieDetailsSave
-                // gets the same index, so the two orders only match when no filter is active.
+                // holds every movie, so it gets its own index.
                 int InsertIndex = details.GetInsertIndex(MyMovies);
                 MyMoviesUI.Insert(InsertIndex, newMovie);
                 MyMovies.Insert(InsertIndex, details);
-                MovieDetailsSave.Insert(InsertIndex, details);
+                MovieDetailsSave.Insert(details.GetInsertIndex(MovieDetailsSave), details);
 
                 App.SetIsolatedValue("Movies", MovieDetailsSave);
             }
@@ -200,17 +200,17 @@ namespace My_MovieDB
         }
 
         /// <summary>
-        /// Returns true when some movies are hidden. Shorter text is taken to mean a looser filter,
-        /// so hidden movies are rechecked. Longer text only removes movies.
+        /// Returns true when some movies are hidden. Text that does not hold the last text may be
+        /// looser, so hidden movies are rechecked. Text that holds it only removes movies.
         /// </summary>
         public bool SetFilterText(string FilterText)
         {
             if (this.FilterText == FilterText)
                 return FilteredMovies.Count > 0;
 
-            // This compares lengths only, so a different term of the same length never brings
-            // hidden movies back.
-            bool MorePermissive = (this.FilterText.Length > FilterText.Length); // True if last string was longer in length than new one
+            // Only text that holds the last text can match no hidden movie; any other text
+            // rechecks them.
+            bool MorePermissive = (FilterText.ToLower().IndexOf(this.FilterText.ToLower()) == -1); // True if the new string does not hold the last one
 
             // Set the new filter
             this.FilterText = FilterText;

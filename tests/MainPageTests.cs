@@ -105,6 +105,8 @@ namespace Tests
             Assert.Equal(new[] { "Harbor Lights", "Night Harbor" }, Shown(collection));
             Assert.True(collection.SetFilterText("lin"));
             Assert.Equal(new[] { "Paper Moons" }, Shown(collection));
+            Assert.True(collection.SetFilterText("night"));
+            Assert.Equal(new[] { "Night Harbor" }, Shown(collection));
             Assert.True(collection.SetFilterText("zzz"));
             Assert.Empty(Shown(collection));
             Assert.Equal(Visibility.Visible, collection.FilterNoResults.Visibility);
