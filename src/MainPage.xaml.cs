@@ -39,10 +39,8 @@ namespace My_MovieDB
                 App.MainViewModel.LoadData();
 
             // Blocks the UI thread until about three seconds have passed since
-            // App.ApplicationStartTime. TimeSpan.Seconds is only the seconds component (0-59), not
-            // total seconds, so an elapsed time of 1 min 1 s reads as 1 and the loop keeps
-            // sleeping until the component reaches 3.
-            while ((DateTime.Now.Subtract(App.ApplicationStartTime).Seconds) < 3) 
+            // App.ApplicationStartTime.
+            while ((DateTime.Now.Subtract(App.ApplicationStartTime).TotalSeconds) < 3) 
             {
                 Thread.Sleep(100);
             }
@@ -205,9 +203,9 @@ namespace My_MovieDB
                 MovieSearchEdit.Visibility = System.Windows.Visibility.Collapsed;
                 if (App.MainViewModel.SearchEditType == SearchEditTypes.SEARCH_ADD)
                 {
-                    // The typed text is appended to the query string unencoded. Any active filter
-                    // is reset, because the page is left.
-                    NavigationService.Navigate(new Uri("/Views/SearchResults.xaml?SearchQuery=" + MovieSearchEdit.Text, UriKind.Relative));
+                    // The typed text is encoded into the query string. Any active filter is reset,
+                    // because the page is left.
+                    NavigationService.Navigate(new Uri("/Views/SearchResults.xaml?SearchQuery=" + Uri.EscapeDataString(MovieSearchEdit.Text), UriKind.Relative));
                     App.MainViewModel.SetFilterText("Enter Filter Term(s)");
                     ApplicationBarIconButton button = (ApplicationBarIconButton)this.ApplicationBar.Buttons[1];
                     button.IconUri = new Uri("/icons/appbar.feature.search.rest.png", UriKind.RelativeOrAbsolute);

@@ -72,10 +72,14 @@ namespace My_MovieDB
                 {
                     MovieDetails details = null;
                     // The loop has no break, so it picks the last movie that still has no poster.
-                    for (int i = 0; i < SearchResults.Count; i++)
+                    // AddMovie inserts from another thread, so the list is read under its lock.
+                    lock (SearchResults)
                     {
-                        if (SearchResults[i].Poster == null)
-                            details = SearchResults[i];
+                        for (int i = 0; i < SearchResults.Count; i++)
+                        {
+                            if (SearchResults[i].Poster == null)
+                                details = SearchResults[i];
+                        }
                     }
 
                     // If no more movies left, just break
@@ -142,6 +146,7 @@ namespace My_MovieDB
                                 BitmapImage image = new BitmapImage();
                                 image.SetSource(stream);
                                 details.SetPoster(image);
+                                stream.Close();
                             });
                         }
                     }
@@ -203,6 +208,16 @@ namespace My_MovieDB
                     });
                 }
             };
+            // A movie added while the worker was returning found it still busy, so a worker that
+            // ended cleanly runs again while a movie has no poster.
+            MoviePosterDownloader.RunWorkerCompleted += (rcs, rce) =>
+            {
+                lock (SearchResults)
+                {
+                    if (rce.Error == null && !Cancelled && SearchResults.Exists(m => m.Poster == null))
+                        MoviePosterDownloader.RunWorkerAsync();
+                }
+            };
         }
 
         /// <summary>
@@ -216,11 +231,14 @@ namespace My_MovieDB
                 return;
 
             MovieDetails movie = new MovieDetails(XMLMovieData);
-            int InsertIndex = movie.GetInsertIndex(SearchResults);
-            SearchResults.Insert(InsertIndex, movie);
-            // Run the movie poster downloader
-            if (!MoviePosterDownloader.IsBusy)
-                MoviePosterDownloader.RunWorkerAsync();
+            lock (SearchResults)
+            {
+                int InsertIndex = movie.GetInsertIndex(SearchResults);
+                SearchResults.Insert(InsertIndex, movie);
+                // Run the movie poster downloader
+                if (!MoviePosterDownloader.IsBusy)
+                    MoviePosterDownloader.RunWorkerAsync();
+            }
         }
 
         /// <summary>
@@ -305,7 +323,8 @@ namespace My_MovieDB
                             Name = details.Name,
                             DescLine1 = MovieDescLine1,
                             DescLine2 = details.Actors,
-                            Poster = details.GetPoster()
+                            Poster = details.GetPoster(),
+                            ID = details.TMDB_ID
                         });
                     }
                 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using My_MovieDB;
 using Xunit;
 
 namespace Tests
@@ -30,6 +32,16 @@ namespace Tests
             Assert.StartsWith("[MovieDetails]\n(1) MY MOVIE DATABASE\n(2) Night Harbor\n", screens);
             Assert.Matches(@"rotated 90\n\(\d+\) list StatusListBox:\n  0: \(o\) Owned\n", FirstScreen(screens));
             Assert.StartsWith("[MainPage]", Phone.After(screens, "back"));
+        }
+
+        [Fact]
+        public void RestoredSearchResultsKeepTheirIDs()
+        {
+            SearchResultsViewModel results = new SearchResultsViewModel();
+            results.ReadNonPersistentData(new Dictionary<string, object> { { "SearchResults", new List<MovieDetails> { DetailsTests.NightHarbor() } } });
+
+            // The search page matches its rows to the results by ID.
+            Assert.Equal("101", results.SearchResultsUI[0].ID);
         }
     }
 }

@@ -20,7 +20,8 @@ namespace Tests
             string screens = Phone.Run(Phone.NewStore(), tmdb.Proxy,
                 "tap add", "type MovieSearchEdit harbor", "enter MovieSearchEdit", "wait Night Harbor", "wait Harbor Lights", "back",
                 "tap add", "type MovieSearchEdit copper", "enter MovieSearchEdit", "wait Copper Sky", "back",
-                "tap add", "type MovieSearchEdit zebra", "enter MovieSearchEdit", "wait No results");
+                "tap add", "type MovieSearchEdit zebra", "enter MovieSearchEdit", "wait No results", "back",
+                "tap add", "type MovieSearchEdit harbor? & lion", "enter MovieSearchEdit", "wait lion");
 
             string results = Phone.After(screens, "wait Harbor Lights");
             Assert.Contains("list ResultListBox:\n  0: image 21 bytes #", results);
@@ -38,6 +39,7 @@ namespace Tests
             Assert.Contains("0: " + Phone.Image(noImage) + " | Copper Sky", Phone.After(screens, "wait Copper Sky"));
 
             Assert.Contains("No results found for search \"zebra\".", Phone.After(screens, "wait No results"));
+            Assert.Contains("No results found for search \"harbor? & lion\".", Phone.After(screens, "wait lion"));
         }
 
         [Fact]

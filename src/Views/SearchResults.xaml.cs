@@ -73,7 +73,7 @@ namespace My_MovieDB.Views
                 object Sender = null;
                 DownloadStringCompletedEventArgs Args = null;
                 // This blocks the worker thread, checking every 100 ms, until the download
-                // completion handler has stored its sender.
+                // completion handler has stored its result.
                 line1.DoWork += delegate(object s1, DoWorkEventArgs e1)
                 {
                     WebClient client = new WebClient();
@@ -84,9 +84,9 @@ namespace My_MovieDB.Views
                             Sender = s2;
                             Args = e2;
                         });
-                    client.DownloadStringAsync(new Uri("http://api.themoviedb.org/2.1/Movie.search/en/xml/" + App.TMDBAPIKey + "/" + SearchQueryStr));
+                    client.DownloadStringAsync(new Uri("http://api.themoviedb.org/2.1/Movie.search/en/xml/" + App.TMDBAPIKey + "/" + Uri.EscapeDataString(SearchQueryStr)));
 
-                    while (Sender == null)
+                    while (Args == null)
                     {
                         System.Threading.Thread.Sleep(100);
                     }
@@ -229,10 +229,12 @@ namespace My_MovieDB.Views
                         App.SearchResultsViewModel.SearchResults.Clear();
                         App.SearchResultsViewModel.SearchResultsUI.Clear();
                     });
+                    break;
                 }
             }
 
-            // This is reached only when every movie was processed without cancelling.
+            // This is reached only when every movie was processed, or one failed, without
+            // cancelling.
             App.SearchResultsViewModel.Reactivated = false;
                     });
 
