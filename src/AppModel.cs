@@ -110,13 +110,13 @@ namespace My_MovieDB
                         res += value + ", ";
                     }
 
-                    // Stops before the count goes up, so with StopAfterFirstResult a first match
-                    // leaves the count at 0 and the element's own value is appended too.
+                    valueCount++;
+                    // Counted first, so with StopAfterFirstResult a first match is the whole
+                    // result.
                     if (advancedParams != null && advancedParams.StopAfterFirstResult)
                     {
                         break;
                     }
-                    valueCount++;
                 }
             }
 

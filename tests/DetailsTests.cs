@@ -21,7 +21,7 @@ namespace Tests
                 "tap MyMovieListBox 0", "tap StatusPanel", "tap Summary",
                 "tap lend", "type MovieDetailsEdit Bob", "enter MovieDetailsEdit", "tap return",
                 "tap lend", "type MovieDetailsEdit Ann", "enter MovieDetailsEdit", "back", "tap MyMovieListBox 0", "tap StatusPanel", "tap FormatPanel",
-                "tap StatusListBox 1", "answer cancel", "tap StatusListBox 1", "answer ok",
+                "tap StatusListBox 0", "tap StatusListBox 1", "answer cancel", "tap StatusListBox 1", "answer ok",
                 "tap FormatListBox 1", "tap FormatListBox 0", "tap FormatListBox 1",
                 "type Notes great film", "enter Notes", "type Notes", "enter Notes", "tap IMDB", "back");
 
@@ -43,6 +43,7 @@ namespace Tests
             string reopened = screens.Substring(screens.LastIndexOf("> tap MyMovieListBox 0"));
             Assert.DoesNotContain("list StatusListBox", Phone.After(reopened, "tap MyMovieListBox 0"));
 
+            Assert.Contains(") Owned - Lent To Ann\n", Phone.After(reopened, "tap StatusListBox 0"));
             Assert.Contains("message box: Warning: Night Harbor is currently lent out", Phone.After(reopened, "tap StatusListBox 1"));
             Assert.Contains("  0: (o) Owned\n  1: ( ) Wished\n", Phone.After(reopened, "answer cancel"));
             Assert.Contains(") Owned - Lent To Ann\n", Phone.After(reopened, "answer cancel"));

@@ -52,6 +52,8 @@ namespace Tests
             posterParams.AttributeFilters.Add(new AttributeCompareFilter { AttributeName = "type", AttributeValue = "poster" });
             posterParams.StopAfterFirstResult = true;
             Assert.Equal("http://img.example/p1-original.jpg", XMLParser.GetMovieDataString(movie.XMLData, "images", "url", posterParams));
+            Assert.Equal("http://img.example/p1.jpg", XMLParser.GetMovieDataString(
+                "<movie><images url=\"http://img.example/all\"><image type=\"poster\" url=\"http://img.example/p1.jpg\"/></images></movie>", "images", "url", posterParams));
         }
     
         static MovieDetails Titled(string name)

@@ -219,7 +219,10 @@ namespace My_MovieDB.Views
             //Make a new Storyboard and set its children. Begin it.
             sb = new Storyboard();
             sb.Children.Add(animation);
-            eh = (s, args) =>
+            // sb and eh are reused for the arrow below, so the handler keeps its own copies.
+            Storyboard heightStoryboard = sb;
+            EventHandler heightHandler = null;
+            heightHandler = (s, args) =>
             {
                 if (block.MaxHeight != Double.PositiveInfinity)
                 {
@@ -227,10 +230,10 @@ namespace My_MovieDB.Views
                     // collapsed block short afterwards.
                     block.MaxHeight = endHeight;
                 }
-                sb.Stop();
-                sb.Completed -= eh;
+                heightStoryboard.Stop();
+                heightStoryboard.Completed -= heightHandler;
             };
-            sb.Completed += eh;
+            sb.Completed += heightHandler;
             sb.Begin();
 
             //Animate image
@@ -302,16 +305,19 @@ namespace My_MovieDB.Views
             //Make a new Storyboard and set its children. Begin it.
             sb = new Storyboard();
             sb.Children.Add(animation);
-            eh = (s, args) =>
+            // sb and eh are reused for the arrow below, so the handler keeps its own copies.
+            Storyboard heightStoryboard = sb;
+            EventHandler heightHandler = null;
+            heightHandler = (s, args) =>
             {
                 if (panel.MaxHeight != Double.PositiveInfinity)
                 {
                     panel.MaxHeight = endHeight;
                 }
-                sb.Stop();
-                sb.Completed -= eh;
+                heightStoryboard.Stop();
+                heightStoryboard.Completed -= heightHandler;
             };
-            sb.Completed += eh;
+            sb.Completed += heightHandler;
             sb.Begin();
 
             //Animate image
@@ -432,6 +438,12 @@ namespace My_MovieDB.Views
             // Drops the trailing ", ". An empty selection stays as an empty string.
             if (status.Length > 0)
                 status = status.Remove(status.Length - 2);
+
+            // Tapping the status that a lent movie already has changes nothing, so its lending
+            // stays.
+            String current = App.MovieDetailsViewModel.CurrentMovieDetails.Status;
+            if (current.IndexOf("Lent") != -1 && current.Remove(current.IndexOf("Lent") - 3) == status)
+                return;
 
             //Warning dialog box that lends will be removed for a "wished" state.
             if (App.MovieDetailsViewModel.CurrentMovieDetails.Status.IndexOf("Owned") != -1 &&
@@ -559,8 +571,8 @@ namespace My_MovieDB.Views
         private void Notes_KeyDown(object sender, KeyEventArgs e)
         {           
             // An off-screen TextBlock with the same font measures the current text. Once the width
-            // reaches MaxWidth - 45 (456 - 45 = 411 px), each further key is marked handled and
-            // dropped, Enter included.
+            // reaches MaxWidth - 45 (456 - 45 = 411 px), each further key but Backspace is marked
+            // handled and dropped, Enter included.
             const double padding = 45;
             TextBlock test = new TextBlock
             {
@@ -570,7 +582,7 @@ namespace My_MovieDB.Views
                 FontSize = Notes.FontSize,
                 Text = Notes.Text
             };
-            if(test.ActualWidth >= Notes.MaxWidth-padding)
+            if(test.ActualWidth >= Notes.MaxWidth-padding && e.Key != Key.Back)
             {
                 e.Handled = true;
                 return;

@@ -102,6 +102,7 @@ namespace My_MovieDB.Views
                             else
                             {
                                 bi.SetSource(stream);
+                                stream.Close();
                             }
                             
                             // Fills the first empty slot; on the third the row is added to the
@@ -156,6 +157,8 @@ namespace My_MovieDB.Views
  
             // Cleared so posters from an earlier visit are not shown alongside the new ones.
             App.MoviePosterGridViewModel.MoviePosterRows.Clear();                     
+            // Leaving the page cancelled the downloads; a new visit starts them again.
+            this.Cancelled = false;
 
             string movieID = App.MovieDetailsViewModel.CurrentMovieDetails.TMDB_ID;
 
@@ -172,7 +175,8 @@ namespace My_MovieDB.Views
         #region OnNavigatingFrom
         protected override void OnNavigatingFrom(System.Windows.Navigation.NavigatingCancelEventArgs e)
         {
-            this.Cancelled = false;
+            // Stops the worker, so it adds no more posters to the shared rows.
+            this.Cancelled = true;
             this.PostersToDownload.Clear();
             base.OnNavigatingFrom(e);
         }
@@ -212,7 +216,9 @@ namespace My_MovieDB.Views
                 this.PostersToDownload.Add(imagePoster.Attribute("url").Value);
             }
 
-            this.MoviePosterDownloader.RunWorkerAsync();
+            // A worker still running from an earlier visit takes the new queue.
+            if (!this.MoviePosterDownloader.IsBusy)
+                this.MoviePosterDownloader.RunWorkerAsync();
         }
 
         /// <summary>

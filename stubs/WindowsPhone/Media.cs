@@ -8,6 +8,7 @@ namespace System.Windows.Input
 {
     public enum Key
     {
+        Back,
         Enter
     }
 
