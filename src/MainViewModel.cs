@@ -208,8 +208,8 @@ namespace My_MovieDB
             if (this.FilterText == FilterText)
                 return FilteredMovies.Count > 0;
 
-            // Only text that holds the last text can match no hidden movie; any other text
-            // rechecks them.
+            // Hidden movies lack the last text, so text that holds it matches none of them; any
+            // other text rechecks them.
             bool MorePermissive = (FilterText.ToLower().IndexOf(this.FilterText.ToLower()) == -1); // True if the new string does not hold the last one
 
             // Set the new filter
