@@ -367,9 +367,8 @@ namespace Microsoft.Phone.Shell
             Activated(this, new ActivatedEventArgs());
         }
 
-        // Deactivated and Closing run off the UI thread, which goes on running what the app's
-        // handlers wait for, such as a save's completion. Then the app ends, and its settings are
-        // written.
+        // Deactivated and Closing run off the UI thread, so they run even while a message box
+        // holds it. Then the app ends, and its settings are written.
         internal void Deactivate()
         {
             Deactivated(this, new DeactivatedEventArgs());
