@@ -46,14 +46,19 @@ namespace My_MovieDB.Views
                 {
                     while (true)
                     {
-                        if (this.PostersToDownload.Count == 0)
+                        string url;
+                        // The queue is shared with the UI thread, which fills and clears it.
+                        lock (this.PostersToDownload)
                         {
-                            break;
-                        }
+                            if (this.PostersToDownload.Count == 0)
+                            {
+                                break;
+                            }
 
-                        // The head of the queue is taken here but removed only after the download
-                        // finishes, so Count reaches 0 only when every poster is done.
-                        string url = this.PostersToDownload[0];
+                            // The head of the queue is taken here but removed only after the download
+                            // finishes, so Count reaches 0 only when every poster is done.
+                            url = this.PostersToDownload[0];
+                        }
                         Stream stream = null;
                         WebClient wc = new WebClient();
                         bool processDone = false;
@@ -123,9 +128,12 @@ namespace My_MovieDB.Views
                             }
                         }));
 
-                        if(this.PostersToDownload.Count > 0)
+                        lock (this.PostersToDownload)
                         {
-                            this.PostersToDownload.RemoveAt(0);
+                            if(this.PostersToDownload.Count > 0)
+                            {
+                                this.PostersToDownload.RemoveAt(0);
+                            }
                         }
                     }
 
@@ -177,7 +185,8 @@ namespace My_MovieDB.Views
         {
             // Stops the worker, so it adds no more posters to the shared rows.
             this.Cancelled = true;
-            this.PostersToDownload.Clear();
+            lock (this.PostersToDownload)
+                this.PostersToDownload.Clear();
             base.OnNavigatingFrom(e);
         }
         #endregion
@@ -202,18 +211,21 @@ namespace My_MovieDB.Views
             var root = data.Element("OpenSearchDescription");
             var xmlMovies = root.Element("movies");
             var xmlMoviesList = xmlMovies.Elements("movie");
-            var firstResult = xmlMovies.Element("movie");         
+            var firstResult = xmlMovies.Element("movie") ?? new XElement("movie");
 
             var posterRow = new MoviePosterGridRow();
 
-            var images = firstResult.Element("images");
+            // A missing movie or image list counts as no posters.
+            var images = firstResult.Element("images") ?? new XElement("images");
             this.NumPosters = images.Elements("poster").Count();
 
             foreach (var poster in images.Elements("poster"))
             {
-                // get the midsize version
-                var imagePoster = poster.Elements("image").ElementAt(2);                
-                this.PostersToDownload.Add(imagePoster.Attribute("url").Value);
+                // get the midsize version; a poster without one is skipped
+                var imagePoster = poster.Elements("image").ElementAtOrDefault(2);
+                if (imagePoster != null)
+                    lock (this.PostersToDownload)
+                        this.PostersToDownload.Add(imagePoster.Attribute("url").Value);
             }
 
             // A worker still running from an earlier visit takes the new queue.
