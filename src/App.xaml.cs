@@ -127,7 +127,7 @@ namespace My_MovieDB
                      {
                          using (MemoryStream stream = new MemoryStream())
                          {
-                             WriteableBitmap bitmap = new WriteableBitmap((BitmapSource)(BitmapImage)ios);
+                             WriteableBitmap bitmap = new WriteableBitmap((BitmapImage)ios);
                              // Re-encodes the placeholder as a 167 x 231 JPEG at quality 100;
                              // DefaultEmptyImage stays null until this handler has run.
                              bitmap.SaveJpeg(stream, 167, 231, 0, 100);
@@ -344,17 +344,14 @@ namespace My_MovieDB
 
         void SaveThread_DoWork(object sender, DoWorkEventArgs e)
         {
-            using (AutoResetEvent waitEvent = new AutoResetEvent(false))
+            try
             {
-                try
-                {
-                    IsolatedStore.Save();
-                }
-                finally
-                {
-                    // Set even when the save fails, so a wait for it ends.
-                    SaveWritten.Set();
-                }
+                IsolatedStore.Save();
+            }
+            finally
+            {
+                // Set even when the save fails, so a wait for it ends.
+                SaveWritten.Set();
             }
         }
 

@@ -210,10 +210,7 @@ namespace My_MovieDB.Views
 
             var root = data.Element("OpenSearchDescription");
             var xmlMovies = root.Element("movies");
-            var xmlMoviesList = xmlMovies.Elements("movie");
             var firstResult = xmlMovies.Element("movie") ?? new XElement("movie");
-
-            var posterRow = new MoviePosterGridRow();
 
             // A missing movie or image list counts as no posters.
             var images = firstResult.Element("images") ?? new XElement("images");

@@ -216,7 +216,7 @@ namespace My_MovieDB.Views
                     movies = searchDesc.Element("movies");
                     					
                     XElement movieData = movies.Element("movie");
-					App.SearchResultsViewModel.AddMovie(((object)movieData).ToString());
+					App.SearchResultsViewModel.AddMovie(movieData.ToString());
                 }
                 else
                 {
