@@ -79,10 +79,10 @@ namespace My_MovieDB
             // value, or one with no dash, stays unchanged.
             if (Release.Length > 0)
             {
-                int index1 = Release.IndexOf("-");
-                if (index1 != -1)
+                int dashIndex = Release.IndexOf("-");
+                if (dashIndex != -1)
                 {
-                    Release = Release.Remove(index1);
+                    Release = Release.Remove(dashIndex);
                 }
             }
             MovieDataAdvancedSearchParams category_params = new MovieDataAdvancedSearchParams();

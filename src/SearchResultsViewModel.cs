@@ -97,11 +97,11 @@ namespace My_MovieDB
                     // whose type attribute is "poster".
                     advancedParams.StopAfterFirstResult = true;
 
-                    string getXMLString = XMLParser.GetMovieDataString(details.XMLData,
+                    string posterURL = XMLParser.GetMovieDataString(details.XMLData,
                         "images", "url", advancedParams);
 
                     // If no poster is avaialble, use default cover
-                    if (getXMLString.Length == 0)
+                    if (posterURL.Length == 0)
                     {
                         // An empty string means no poster url was found. A copy of the default
                         // image is stored so Poster is non-null and this movie is not picked
@@ -123,7 +123,7 @@ namespace My_MovieDB
                             if (!orce.Cancelled && orce.Error == null)
                                 stream = orce.Result;
                         };
-                        webClient.OpenReadAsync(new Uri(getXMLString, UriKind.RelativeOrAbsolute));
+                        webClient.OpenReadAsync(new Uri(posterURL, UriKind.RelativeOrAbsolute));
 
                         // Blocks this worker thread until the download completes, which turns the
                         // async call into a sequential one.

@@ -58,8 +58,8 @@ namespace My_MovieDB.Views
             if (NavigationContext.QueryString.ContainsKey("movieSearchIndex")) //Movie needs to be added to my movie DB, have to convert to MyMovieDetail
             {
                 int NavigationIndex = Convert.ToInt32(NavigationContext.QueryString["movieSearchIndex"]);
-                My_MovieDB.MovieDetails x = App.SearchResultsViewModel.SearchResults[NavigationIndex];
-                int IndexSaved = App.MainViewModel.GetMovieSaveIndexFromID(x.TMDB_ID);
+                My_MovieDB.MovieDetails SearchMovie = App.SearchResultsViewModel.SearchResults[NavigationIndex];
+                int IndexSaved = App.MainViewModel.GetMovieSaveIndexFromID(SearchMovie.TMDB_ID);
                 if (IndexSaved != -1)
                 {
                     NavigationContext.QueryString.Remove("movieSearchIndex");
@@ -103,8 +103,8 @@ namespace My_MovieDB.Views
                 }
                 // A saved movie keeps only the lend button. Removing "save" makes the lend button
                 // Buttons[0], and every later handler relies on that index.
-                ApplicationBarIconButton ShareButton = (ApplicationBarIconButton)ApplicationBar.Buttons[0];
-                ApplicationBar.Buttons.Remove(ShareButton);
+                ApplicationBarIconButton SaveButton = (ApplicationBarIconButton)ApplicationBar.Buttons[0];
+                ApplicationBar.Buttons.Remove(SaveButton);
                              
                 // The bar, and with it lending, is shown only for owned movies. A wished-only
                 // movie keeps it hidden.

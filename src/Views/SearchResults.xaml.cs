@@ -67,14 +67,14 @@ namespace My_MovieDB.Views
                 NavigationContext.QueryString.Remove("SearchQuery");
 
                 // Set up thread work for searching
-                BackgroundWorker line1 = new BackgroundWorker();
+                BackgroundWorker searchWorker = new BackgroundWorker();
 
                 // Fetch search results and hand them to InitialSearchCompleted
                 object Sender = null;
                 DownloadStringCompletedEventArgs Args = null;
                 // This blocks the worker thread, checking every 100 ms, until the download
                 // completion handler has stored its result.
-                line1.DoWork += delegate(object s1, DoWorkEventArgs e1)
+                searchWorker.DoWork += delegate(object s1, DoWorkEventArgs e1)
                 {
                     WebClient client = new WebClient();
                     client.Credentials = new NetworkCredential();
@@ -95,7 +95,7 @@ namespace My_MovieDB.Views
                 };
 
                 // Run thread for searching
-                line1.RunWorkerAsync();
+                searchWorker.RunWorkerAsync();
             }
 
             base.OnNavigatedTo(e);
@@ -160,8 +160,8 @@ namespace My_MovieDB.Views
 
             // Details are fetched one movie at a time, in document order, on a second worker
             // thread.
-            BackgroundWorker line2 = new BackgroundWorker();
-            line2.DoWork += new DoWorkEventHandler(
+            BackgroundWorker detailsWorker = new BackgroundWorker();
+            detailsWorker.DoWork += new DoWorkEventHandler(
                     delegate(object s3, DoWorkEventArgs e2)
                     {
             // Spin off thread to process details of resulting movies
@@ -239,7 +239,7 @@ namespace My_MovieDB.Views
                     });
 
             // Kick off thread
-            line2.RunWorkerAsync();
+            detailsWorker.RunWorkerAsync();
         }
 
         private string GetMovieDataValue(XElement movieData, string elementName)
